@@ -26,8 +26,8 @@ namespace Trip.Sdk.Tests
 
         private static ApiClient Client(string aesKey, string serverCertificate)
         {
-            return new ApiClient(BaseUrl, "demo", aesKey, Keys.Private("client.key", Keys.ClientPassword),
-                Keys.Public(serverCertificate));
+            return new ApiClient(BaseUrl, "demo", aesKey, ApiServer.PrivateKey("client.key", "trip-demo"),
+                ApiServer.PublicKey(serverCertificate));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Trip.Sdk.Stubs;
 using Xunit;
 
 namespace Trip.Sdk.Tests
@@ -11,19 +12,20 @@ namespace Trip.Sdk.Tests
         [Fact]
         public void LoadsBothKeyFormsAndRefusesAWrongPassword()
         {
-            Assert.Equal(Keys.Public("client.crt").Modulus, Keys.Private("client.key", Keys.ClientPassword).Modulus);
-            Assert.Equal(Keys.Public("server.crt").Modulus, Keys.Private("server.key", null).Modulus);
-            Assert.ThrowsAny<Exception>(() => Keys.Private("client.key", "wrong"));
+            Assert.Equal(ApiServer.PublicKey("client.crt").Modulus,
+                ApiServer.PrivateKey("client.key", "trip-demo").Modulus);
+            Assert.Equal(ApiServer.PublicKey("server.crt").Modulus, ApiServer.PrivateKey("server.key", null).Modulus);
+            Assert.ThrowsAny<Exception>(() => ApiServer.PrivateKey("client.key", "wrong"));
         }
 
         [Fact]
         public void SignatureVerifiesOnlyOverTheSignedText()
         {
-            string signature = CipherUtil.Sign("authId=a,body={}", Keys.Private("client.key", Keys.ClientPassword));
+            string signature = CipherUtil.Sign("authId=a,body={}", ApiServer.PrivateKey("client.key", "trip-demo"));
 
             Assert.Matches("^[0-9a-f]+$", signature);
-            Assert.True(CipherUtil.Verify("authId=a,body={}", signature, Keys.Public("client.crt")));
-            Assert.False(CipherUtil.Verify("authId=b,body={}", signature, Keys.Public("client.crt")));
+            Assert.True(CipherUtil.Verify("authId=a,body={}", signature, ApiServer.PublicKey("client.crt")));
+            Assert.False(CipherUtil.Verify("authId=b,body={}", signature, ApiServer.PublicKey("client.crt")));
         }
 
         [Fact]
@@ -52,7 +54,7 @@ namespace Trip.Sdk.Tests
         public void QueryStringIsSignedForGetAndCarriesTheEncryptedBody()
         {
             string query = CipherUtil.GetQueryString("demo", "/order/query", "{\"id\":42}",
-                Keys.Private("client.key", Keys.ClientPassword), Secret);
+                ApiServer.PrivateKey("client.key", "trip-demo"), Secret);
             var fields = query.Split('&').Select(field => field.Split(new[] { '=' }, 2)).ToDictionary(kv => kv[0], kv => kv[1]);
 
             Assert.Equal("auth-v2", fields["type"]);
@@ -60,7 +62,7 @@ namespace Trip.Sdk.Tests
             Assert.Equal(32, fields["nonce"].Length);
             string toSign = "authId=demo,timestamp=" + fields["timestamp"] + ",nonce=" + fields["nonce"]
                 + ",method=GET,uri=/order/query,body={\"id\":42}";
-            Assert.True(CipherUtil.Verify(toSign, fields["signature"], Keys.Public("client.crt")));
+            Assert.True(CipherUtil.Verify(toSign, fields["signature"], ApiServer.PublicKey("client.crt")));
             Assert.Equal("{\"id\":42}", CipherUtil.Decrypt(fields["encrypt"], Secret));
         }
     }

@@ -26,13 +26,8 @@ namespace Trip.Sdk.Stubs
         /// </summary>
         public static HttpListener Start(String prefix, String aesKey)
         {
-            RsaKeyParameters clientKey;
-            RsaPrivateCrtKeyParameters serverKey;
-            using (TextReader reader = File.OpenText(KeyFile("client.crt")))
-                clientKey = CipherUtil.LoadPublicKey(reader);
-            using (TextReader reader = File.OpenText(KeyFile("server.key")))
-                serverKey = CipherUtil.LoadPrivateKey(reader, null);
-
+            RsaKeyParameters clientKey = PublicKey("client.crt");
+            RsaPrivateCrtKeyParameters serverKey = PrivateKey("server.key", null);
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
@@ -59,6 +54,18 @@ namespace Trip.Sdk.Stubs
                 dir = dir.Parent;
             }
             return Path.Combine(dir.FullName, "stubs", "keys", name);
+        }
+
+        public static RsaPrivateCrtKeyParameters PrivateKey(String name, String password)
+        {
+            using (TextReader reader = File.OpenText(KeyFile(name)))
+                return CipherUtil.LoadPrivateKey(reader, password);
+        }
+
+        public static RsaKeyParameters PublicKey(String name)
+        {
+            using (TextReader reader = File.OpenText(KeyFile(name)))
+                return CipherUtil.LoadPublicKey(reader);
         }
 
         private static void Handle(HttpListenerContext context, String aesKey, RsaKeyParameters clientKey,
