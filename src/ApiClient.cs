@@ -73,16 +73,16 @@ namespace Trip.Sdk
 
             var result = await httpClient.SendAsync(request);
 
-            String ResponseBody;
+            String responseBody;
             using (var ms = await result.Content.ReadAsStreamAsync())
             using (var reader = new StreamReader(ms))
-                ResponseBody = reader.ReadToEnd();
+                responseBody = reader.ReadToEnd();
             // Decryption must come before verification, because the server's signature is checked
             // against the plaintext reply.
-            ResponseBody = DecryptResponse(ResponseBody);
+            responseBody = DecryptResponse(responseBody);
 
-            VerifyResponse(result, uri, ResponseBody);
-            return ResponseBody;
+            VerifyResponse(result, uri, responseBody);
+            return responseBody;
         }
 
         /// <summary>
@@ -173,9 +173,9 @@ namespace Trip.Sdk
             {
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
                 string[] authorizationFields = authorization.Split(new char[] { '&', ',' });
-                foreach (string autorizationField in authorizationFields)
+                foreach (string authorizationField in authorizationFields)
                 {
-                    string [] keyValue = autorizationField.Split(new char[] { '=' });
+                    string [] keyValue = authorizationField.Split(new char[] { '=' });
                     dictionary.Add(keyValue[0], keyValue[1]);
                 }
 
