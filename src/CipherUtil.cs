@@ -4,8 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Encodings;
-using Org.BouncyCastle.Crypto.Engines;
-using Org.BouncyCastle.Crypto.Modes;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
@@ -74,7 +72,6 @@ namespace Trip.Sdk
             byte[] nonce = ToBytesFromHexString(cipherText.Substring(0, cipherText.IndexOf(':')));
             byte[] encryptedMessageBytes = ToBytesFromHexString(cipherText.Substring(cipherText.IndexOf(':') + 1));
             // Decrypt as usual...
-            IAeadBlockCipher cipher = new GcmBlockCipher(new AesEngine());
             KeyParameter keyParameter = new KeyParameter(Encoding.UTF8.GetBytes(secret));
             AeadParameters param = new AeadParameters(
                 keyParameter, 128, nonce );
