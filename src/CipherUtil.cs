@@ -9,7 +9,6 @@ using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Utilities.Encoders;
 using Org.BouncyCastle.X509;
-using SignerUtilities = Org.BouncyCastle.Security.SignerUtilities;
 
 namespace Trip.Sdk
 {
